@@ -1,0 +1,244 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Runtime.InteropServices;
+
+public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDisposable
+{
+    #region Delegates &  Events
+
+    // Declare our events
+    public delegate void SocketChangedEventHandler(void* pControl, sbyte* pszSocketIP);
+    public delegate void CommandKeypressEventHandler(void* pControl, sbyte* pszKeypress);
+
+    // The SocketConnected event notifies Valnebex.TcpKeypad that the keypad has connected to us
+    public event SocketChangedEventHandler SocketConnected;
+    protected void raise_SocketConnected(void* value0, sbyte* value1)
+    {
+        SocketChangedEventHandler handler = SocketConnected;
+        if (handler != null) handler(value0, value1);
+    }
+
+    // The SocketDisconnected event notifies ixlaDex that the keypad has disconnected from us
+    public event SocketChangedEventHandler SocketDisconnected;
+    protected void raise_SocketDisconnected(void* value0, sbyte* value1)
+    {
+        SocketChangedEventHandler handler = SocketDisconnected;
+        if (handler != null) handler(value0, value1);
+    }
+
+    // The CommandKeypress event lets Valnebex.TcpKeypad know which command a keypad has sent
+    public event CommandKeypressEventHandler CommandKeypress;
+    protected void raise_CommandKeypress(void* value0, sbyte* value1)
+    {
+        CommandKeypressEventHandler handler = CommandKeypress;
+        if (handler != null) handler(value0, value1);
+    }
+
+    #endregion Delegates & Events
+
+    #region Interface Callbacks
+
+    //
+    // RequestClearStatus - Interface callback to request the status display to be cleared
+    //
+    public virtual void RequestClearStatus()
+    {
+    }
+
+    //
+    // RequestDisplayTextOnMonitor - Interface callback to request text to be displayed on a monitor
+    //
+    public virtual void RequestDisplayTextOnMonitor(uint nMonitorId, uint nQuadrant, string sText, uint nDuration)
+    {
+    }
+
+    //
+    // RequestClearTextFromMonitor - Interface callback to request the displayed text on a monitor to be cleared
+    //
+    public virtual void RequestClearTextFromMonitor(uint nMonitorId, uint nQuadrant)
+    {
+    }
+
+    // This function called by the keypad object to update the commands status
+    // on the status window
+    public virtual void SendCommandKeypress(string sIP, string sCommand)
+    {
+        // Update the status display
+        if (m_bDisplayKeypress != 0)
+        {
+            var now = DateTime.Now;
+            string szText = String.Format("{0}:{1}", now.ToString("hh:mm:ss.fff"), sCommand);
+            var pStr = Marshal.StringToHGlobalAnsi(szText);
+            var pszText = (sbyte*)pStr.ToPointer();
+            CommandKeypressEventHandler handler = CommandKeypress;
+            if (handler != null) handler(m_pControl, pszText);
+            System.IntPtr membuff = new System.IntPtr(pszText);
+            Marshal.FreeHGlobal(membuff);
+        }
+    }
+
+    // Callback to signal that an action we requested has completed
+    // We only look for a completion on intialize to see if the keypad supports VMC
+    public void HandleActionCompleted(uint nMessageType, e_QS_RESULT CompletionCode, uint nMsgContextID)
+    {
+        bool bGotLock = System.Threading.Monitor.TryEnter(m_socketsList, 10000);
+        if (!bGotLock)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::HandleActionCompleted: Waited too much time to get lock for m_socketsList\n", 0, 0, 0, 0);
+        }
+        else
+        {
+            // Handle initialise action
+            if (nMessageType == 13006)
+            {
+                // Find existing socket info object
+                foreach (var pSocketInfo in m_socketsList)
+                {
+                    if (pSocketInfo.ID == (int)nMsgContextID)
+                    {
+                        byte bSuccess = (byte)(CompletionCode == e_QS_RESULT.eOK ? 1 : 0);
+                        pSocketInfo.HandleInitializeReply(bSuccess != 0);
+                        break;
+                    }
+                }
+            }
+            System.Threading.Monitor.Exit(m_socketsList);
+        }
+    }
+
+    // This function called by the GUI object to update the current state
+    public void UpdateCurrentState(uint nMonitor, uint nRectangle, uint nCamera, bool bIsLocalMonitorMode)
+    {
+        bool bGotLock = System.Threading.Monitor.TryEnter(m_socketsList, 10000);
+        if (!bGotLock)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::UpdateCurrentState: Waited too much time to get lock for m_socketsList\n", 0, 0, 0, 0);
+        }
+        else
+        {
+            foreach (var it in m_socketsList) it.UpdateCurrentState(nMonitor, nRectangle, nCamera, bIsLocalMonitorMode);
+            System.Threading.Monitor.Exit(m_socketsList);
+        }
+    }
+
+    #endregion Interface Calbacks
+
+    #region Private methods
+    // Lookup the control object by it's socket
+    private KeypadTcpSocket FindKeypadTcpSocket(Socket socket)
+    {
+        foreach (var pSocket in m_socketsList)
+        {
+            if (pSocket.Socket == socket) return pSocket;
+        }
+        return null;
+    }
+
+    // Accepts a new connection request for the listening socket
+    private bool AcceptNewSocket()
+    {
+        // Find a free control object
+        KeypadTcpSocket pControl = null;
+
+        Exception e = null;
+        Socket pSocket = null;
+        string sIP = string.Empty;
+
+        bool bGotLock = System.Threading.Monitor.TryEnter(m_socketsList, 10000);
+        if (!bGotLock)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::AcceptNewSocket: Waited too much time to get lock for m_socketsList\n", 0, 0, 0, 0);
+            return false;
+        }
+        try
+        {
+            // Accept the socket
+            pSocket = m_tcpListener.AcceptSocket();
+
+            // Get the keypad IP
+            IPEndPoint endPoint = (IPEndPoint)pSocket.RemoteEndPoint;
+            sIP = endPoint.Address.ToString();
+            Module1.ODS_BASIC(128, "KeypadTcpListsner::AcceptNewSocket - Got new connection from - " + sIP + "\n", 0, 0, 0, 0);
+
+            // Set up the socket as we want it
+            pSocket.ReceiveBufferSize = 65535;
+            pSocket.SendTimeout = 2500;
+
+            pControl = new KeypadTcpSocket(this);
+            pControl.Socket = pSocket;
+            uint nKeypadId = m_nSocketId + 1;
+            m_nSocketId = nKeypadId;
+            pControl.ID = (int)nKeypadId;
+            pControl.IP = sIP;
+            pControl.SocketDisconnected += new EventHandler(this.OnSocketDisconnected);
+            m_socketsList.Add(pControl);
+
+            // Notify the GUI that we got a new socket
+            var pStr = Marshal.StringToHGlobalAnsi(sIP);
+            var pszIP = (sbyte*)pStr.ToPointer();
+            raise_SocketConnected(m_pControl, pszIP);
+            System.IntPtr membuff = new System.IntPtr(pszIP);
+            Marshal.FreeHGlobal(membuff);
+        }
+        catch (Exception ex)
+        {
+            e = ex;
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::AcceptNewSocket: Exception: " + e.Message + "\n", 0, 0, 0, 0);
+            // Clean up
+            System.Threading.Monitor.Exit(m_socketsList);
+            return false;
+        }
+        System.Threading.Monitor.Exit(m_socketsList);
+        return true;
+    }
+
+    // This function handles a tcp packet event for an existing connection
+    private void HandleSocketEvent(Socket pSocket)
+    {
+        var pControl = FindKeypadTcpSocket(pSocket);
+        if (pControl != null) pControl.HandleSocketReadEvent();
+    }
+    // Event handler for SocketInfo's SocketDisconnect event
+    private void OnSocketDisconnected(object sender, EventArgs e)
+    {
+        KeypadTcpSocket pControl = (KeypadTcpSocket)sender;
+
+        Module1.ODS_BASIC(128, "KeypadTcpListsner::OnSocketDisconnected - Got disconnection from - " + pControl.IP + "\n", 0, 0, 0, 0);
+
+        IPEndPoint endPoint = (IPEndPoint)pControl.Socket.LocalEndPoint;
+        endPoint.Address.ToString();
+        // Remove the socket info from its list
+        RemoveExistingSocket(pControl.Socket);
+    }
+    #endregion
+
+    #region Variables
+
+    private bool m_bRunning;
+    private TcpListener m_tcpListener;
+    private Thread m_listeningThread;
+    private uint m_nSocketId;
+    private AutoResetEvent m_syncEvent;
+    private AutoResetEvent m_threadEvent;
+    private List<KeypadTcpSocket> m_socketsList;
+    private void* m_pControl;
+    private int m_bDisplayKeypress;
+    #endregion
+
+    #region Standard IDispose()
+
+    protected virtual void Dispose(bool disposing)
+    {
+    }
+
+    public void Dispose()
+    {
+        this.Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+
+    #endregion
+}
