@@ -39,12 +39,149 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
 
     #endregion Delegates & Events
 
+    #region Public methods
+
+    // Constructor - keeps the GUI control handed back in every event and whether keypresses are displayed
+    public KeypadTcpListsner(void* pControl, bool bDisplayKeypress)
+    {
+        m_pControl = pControl;
+        m_bDisplayKeypress = bDisplayKeypress ? 1 : 0;
+        m_socketsList = new List<KeypadTcpSocket>();
+    }
+
+    // Starts listening for keypads on the given port of all addresses
+    public bool StartListening(int nPort)
+    {
+        try
+        {
+            m_tcpListener = new TcpListener(IPAddress.Any, nPort);
+            m_tcpListener.Start();
+        }
+        catch (Exception e)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::StartListening: Exception: " + e.Message + "\n", 0, 0, 0, 0);
+            return false;
+        }
+
+        m_bRunning = true;
+        m_listeningThread = new Thread(new ThreadStart(this.ListeningThread));
+        m_listeningThread.IsBackground = true;
+        m_listeningThread.Start();
+        return true;
+    }
+
+    // Stops the listening thread and closes the listening and keypad sockets
+    public void StopListening()
+    {
+        m_bRunning = false;
+        if (m_listeningThread != null) m_listeningThread.Join();
+        if (m_tcpListener != null) m_tcpListener.Stop();
+
+        bool bGotLock = System.Threading.Monitor.TryEnter(m_socketsList, 10000);
+        if (!bGotLock)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::StopListening: Waited too much time to get lock for m_socketsList\n", 0, 0, 0, 0);
+        }
+        else
+        {
+            foreach (var pSocket in m_socketsList) pSocket.Socket.Close();
+            m_socketsList.Clear();
+            System.Threading.Monitor.Exit(m_socketsList);
+        }
+    }
+
+    #endregion
+
     #region Interface Callbacks
+
+    //
+    // RequestInitiaize - Interface callback to request the keypad to be initialized with a user name and password
+    //
+    public virtual void RequestInitiaize(string sUserName, string sPassword, uint nContextId)
+    {
+    }
+
+    //
+    // RequestPerformPtzAction - Interface callback to request a PTZ action on the camera of a monitor rectangle
+    //
+    public virtual void RequestPerformPtzAction(uint nMonitor, uint nRect, e_QS_PtzCommand eCommand, uint nParam1, uint nParam2)
+    {
+    }
+
+    //
+    // RequestStartCamera - Interface callback to request a camera to be started on a monitor rectangle
+    //
+    public virtual void RequestStartCamera(uint nCameraId, uint nMonitorId, uint nRectangleId)
+    {
+    }
+
+    //
+    // RequestSelectMonitor - Interface callback to request a monitor and rectangle to be selected
+    //
+    public virtual void RequestSelectMonitor(uint nMonitor, uint nRect, bool bSelectOnGui)
+    {
+    }
+
+    //
+    // RequestSelectQuadrant - Interface callback to request a quadrant of a monitor to be selected
+    //
+    public virtual void RequestSelectQuadrant(uint nMonitor, uint nQuadrantId, bool bSelectOnGui)
+    {
+    }
+
+    //
+    // RequestStartPlayback - Interface callback to request playback of a camera to be started some seconds back
+    //
+    public virtual void RequestStartPlayback(uint nMonitor, uint m_nRect, uint nCameraId, uint nSecondsBack)
+    {
+    }
 
     //
     // RequestClearStatus - Interface callback to request the status display to be cleared
     //
     public virtual void RequestClearStatus()
+    {
+    }
+
+    //
+    // RequestStartRecording - Interface callback to request recording to be started
+    //
+    public virtual void RequestStartRecording()
+    {
+    }
+
+    //
+    // RequestStopRecording - Interface callback to request recording to be stopped
+    //
+    public virtual void RequestStopRecording()
+    {
+    }
+
+    //
+    // RequestAcknowledgeAlarm - Interface callback to request the alarm on a monitor rectangle to be acknowledged
+    //
+    public virtual void RequestAcknowledgeAlarm(uint nMonitor, uint nRect)
+    {
+    }
+
+    //
+    // RequestChangeRectanglesMode - Interface callback to request the number of rectangles on a monitor to be changed
+    //
+    public virtual void RequestChangeRectanglesMode(uint nMonitor, uint nRectangles, bool bFullScreen)
+    {
+    }
+
+    //
+    // RequestChangePlaybackSpeed - Interface callback to request the playback speed to be changed
+    //
+    public virtual void RequestChangePlaybackSpeed(int nStep, uint nSpeed)
+    {
+    }
+
+    //
+    // RequestMovePlayback - Interface callback to request the playback position to be moved
+    //
+    public virtual void RequestMovePlayback(e_QS_MoveType eMoveType)
     {
     }
 
@@ -59,6 +196,20 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
     // RequestClearTextFromMonitor - Interface callback to request the displayed text on a monitor to be cleared
     //
     public virtual void RequestClearTextFromMonitor(uint nMonitorId, uint nQuadrant)
+    {
+    }
+
+    //
+    // RequestStartMacro - Interface callback to request a macro to be started
+    //
+    public virtual void RequestStartMacro(string sMacroName, uint nMacroId, string sSiteName)
+    {
+    }
+
+    //
+    // RequestChangeDisplayMode - Interface callback to request the display mode to be changed between local and matrix
+    //
+    public virtual void RequestChangeDisplayMode(bool bIsLocalDisplayMode)
     {
     }
 
@@ -193,6 +344,56 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
         }
         System.Threading.Monitor.Exit(m_socketsList);
         return true;
+    }
+
+    // Waits for new connections and for data from the keypads until we stop running
+    private void ListeningThread()
+    {
+        while (m_bRunning)
+        {
+            var readList = new List<Socket>();
+            readList.Add(m_tcpListener.Server);
+            foreach (var pControl in m_socketsList) readList.Add(pControl.Socket);
+
+            // Wake up now and then to see if we should stop
+            try { Socket.Select(readList, null, null, 100000); }
+            catch (Exception e)
+            {
+                Module1.ODS_BASIC(1, "KeypadTcpListsner::ListeningThread: Select threw - " + e.Message + "\n", 0, 0, 0, 0);
+                continue;
+            }
+
+            foreach (var pSocket in readList)
+            {
+                if (pSocket == m_tcpListener.Server) AcceptNewSocket();
+                else HandleSocketEvent(pSocket);
+            }
+        }
+    }
+
+    // Removes a disconnected keypad and notifies the GUI
+    private void RemoveExistingSocket(Socket pSocket)
+    {
+        bool bGotLock = System.Threading.Monitor.TryEnter(m_socketsList, 10000);
+        if (!bGotLock)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpListsner::RemoveExistingSocket: Waited too much time to get lock for m_socketsList\n", 0, 0, 0, 0);
+            return;
+        }
+
+        var pControl = FindKeypadTcpSocket(pSocket);
+        if (pControl != null)
+        {
+            m_socketsList.Remove(pControl);
+            pSocket.Close();
+
+            // Notify the GUI that the keypad has gone
+            var pStr = Marshal.StringToHGlobalAnsi(pControl.IP);
+            var pszIP = (sbyte*)pStr.ToPointer();
+            raise_SocketDisconnected(m_pControl, pszIP);
+            Marshal.FreeHGlobal(pStr);
+        }
+        System.Threading.Monitor.Exit(m_socketsList);
     }
 
     // This function handles a tcp packet event for an existing connection

@@ -71,6 +71,12 @@ public partial class KeypadTcpSocket : IDisposable
 
     #region Module functions
 
+    // Constructor - keeps the callbacks that decoded requests are handed to
+    public KeypadTcpSocket(IKeypadTcpListsnerCallbacks keypadTcpListsnerCallbacks)
+    {
+        m_keypadTcpListsnerCallbacks = keypadTcpListsnerCallbacks;
+    }
+
     public void HandleSocketReadEvent()
     {
         if (m_keypadSocket != null)
@@ -118,6 +124,22 @@ public partial class KeypadTcpSocket : IDisposable
     public void HandleInitializeReply(bool bSuccess)
     {
         if (!m_bRecievedInitReply) m_bRecievedInitReply = bSuccess;
+        m_bVmc = m_bRecievedInitReply;
+    }
+
+    // Stores the current state of the GUI and sends it to the keypad
+    public void UpdateCurrentState(uint nMonitor, uint nRectangle, uint nCamera, bool bIsLocalMonitorMode)
+    {
+        m_nMonitor = nMonitor;
+        m_nRectangle = nRectangle;
+        m_nCamera = nCamera;
+        SendStatusUpdate();
+
+        if (bIsLocalMonitorMode != m_bIsLocalDisplayMode)
+        {
+            m_bIsLocalDisplayMode = bIsLocalMonitorMode;
+            SendDisplayModeStatusUpdate();
+        }
     }
 
     #endregion
@@ -158,6 +180,147 @@ public partial class KeypadTcpSocket : IDisposable
 
             nIndex = m_sXmlBuffer.IndexOf(strEndTag);
         }
+    }
+
+    private void ParseXml(string sXml)
+    {
+        string sKeypress = null;
+
+        XmlDocument xDoc = new XmlDocument();
+        xDoc.XmlResolver = null;
+        xDoc.LoadXml(sXml);
+
+        // The command is the first element inside the request
+        XmlNode xCommand = xDoc.DocumentElement.SelectSingleNode("*");
+        if (xCommand == null)
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpSocket::ParseXml: No command - " + sXml + "\n", 0, 0, 0, 0);
+            return;
+        }
+
+        // Keep the sequence to echo it in the status
+        XmlAttribute xSeq = xCommand.Attributes["Sequence"];
+        if (xSeq != null) m_nLastSequence = Convert.ToInt32(xSeq.Value);
+
+        string sCommand = xCommand.Name;
+        if (sCommand == "Initialize")
+        {
+            m_keypadTcpListsnerCallbacks.RequestInitiaize(xCommand.SelectSingleNode("UserName").InnerText, xCommand.SelectSingleNode("Password").InnerText, (uint)m_nID);
+            sKeypress = "Initialize";
+        }
+        else if (sCommand == "PTZ")
+        {
+            ParsePtzCommand(xCommand.OuterXml);
+        }
+        else if (sCommand == "StartCamera")
+        {
+            uint nCamera = GetChildUInt(xCommand, "Camera");
+            m_keypadTcpListsnerCallbacks.RequestStartCamera(nCamera, m_nMonitor, m_nRectangle);
+            sKeypress = string.Format("Start Camera: {0}", nCamera);
+        }
+        else if (sCommand == "SelectMonitor")
+        {
+            uint nMonitor = GetChildUInt(xCommand, "Monitor");
+            uint nRectangle = GetChildUInt(xCommand, "Rectangle");
+            m_keypadTcpListsnerCallbacks.RequestSelectMonitor(nMonitor, nRectangle, true);
+            sKeypress = string.Format("Select Monitor: {0} Rectangle: {1}", nMonitor, nRectangle);
+        }
+        else if (sCommand == "SelectQuadrant")
+        {
+            uint nQuadrant = GetChildUInt(xCommand, "Quadrant");
+            m_keypadTcpListsnerCallbacks.RequestSelectQuadrant(m_nMonitor, nQuadrant, true);
+            sKeypress = string.Format("Select Quadrant: {0}", nQuadrant);
+        }
+        else if (sCommand == "StartPlayback")
+        {
+            uint nSecondsBack = GetChildUInt(xCommand, "SecondsBack");
+            m_keypadTcpListsnerCallbacks.RequestStartPlayback(m_nMonitor, m_nRectangle, m_nCamera, nSecondsBack);
+            sKeypress = string.Format("Start Playback: {0}", nSecondsBack);
+        }
+        else if (sCommand == "ClearStatus")
+        {
+            m_keypadTcpListsnerCallbacks.RequestClearStatus();
+            sKeypress = "Clear Status";
+        }
+        else if (sCommand == "StartRecording")
+        {
+            m_keypadTcpListsnerCallbacks.RequestStartRecording();
+            sKeypress = "Start Recording";
+        }
+        else if (sCommand == "StopRecording")
+        {
+            m_keypadTcpListsnerCallbacks.RequestStopRecording();
+            sKeypress = "Stop Recording";
+        }
+        else if (sCommand == "AcknowledgeAlarm")
+        {
+            m_keypadTcpListsnerCallbacks.RequestAcknowledgeAlarm(m_nMonitor, m_nRectangle);
+            sKeypress = "Acknowledge Alarm";
+        }
+        else if (sCommand == "RectanglesMode")
+        {
+            uint nRectangles = GetChildUInt(xCommand, "Rectangles");
+            bool bFullScreen = xCommand.SelectSingleNode("FullScreen") != null;
+            m_keypadTcpListsnerCallbacks.RequestChangeRectanglesMode(m_nMonitor, nRectangles, bFullScreen);
+            sKeypress = string.Format("Rectangles Mode: {0}", nRectangles);
+        }
+        else if (sCommand == "PlaybackSpeed")
+        {
+            int nStep = Convert.ToInt32(xCommand.SelectSingleNode("Step").InnerText);
+            uint nSpeed = GetChildUInt(xCommand, "Speed");
+            m_keypadTcpListsnerCallbacks.RequestChangePlaybackSpeed(nStep, nSpeed);
+            sKeypress = string.Format("Playback Speed: {0}", nSpeed);
+        }
+        else if (sCommand == "MovePlayback")
+        {
+            e_QS_MoveType eMoveType;
+            if (xCommand.InnerText == "FrameBack") eMoveType = e_QS_MoveType.eMoveFrameBack;
+            else if (xCommand.InnerText == "FrameForward") eMoveType = e_QS_MoveType.eMoveFrameForward;
+            else if (xCommand.InnerText == "Start") eMoveType = e_QS_MoveType.eMoveToStart;
+            else if (xCommand.InnerText == "End") eMoveType = e_QS_MoveType.eMoveToEnd;
+            else
+            {
+                Module1.ODS_BASIC(1, "KeypadTcpSocket::ParseXml: Unknown playback move - " + xCommand.OuterXml + "\n", 0, 0, 0, 0);
+                return;
+            }
+            m_keypadTcpListsnerCallbacks.RequestMovePlayback(eMoveType);
+            sKeypress = string.Format("Move Playback: {0}", xCommand.InnerText);
+        }
+        else if (sCommand == "DisplayText")
+        {
+            uint nQuadrant = GetChildUInt(xCommand, "Quadrant");
+            m_keypadTcpListsnerCallbacks.RequestDisplayTextOnMonitor(m_nMonitor, nQuadrant, xCommand.SelectSingleNode("Text").InnerText, GetChildUInt(xCommand, "Duration"));
+            sKeypress = "Display Text";
+        }
+        else if (sCommand == "ClearText")
+        {
+            m_keypadTcpListsnerCallbacks.RequestClearTextFromMonitor(m_nMonitor, GetChildUInt(xCommand, "Quadrant"));
+            sKeypress = "Clear Text";
+        }
+        else if (sCommand == "StartMacro")
+        {
+            string sName = xCommand.SelectSingleNode("Name").InnerText;
+            m_keypadTcpListsnerCallbacks.RequestStartMacro(sName, GetChildUInt(xCommand, "Id"), xCommand.SelectSingleNode("Site").InnerText);
+            sKeypress = string.Format("Start Macro: {0}", sName);
+        }
+        else if (sCommand == "DisplayMode")
+        {
+            m_keypadTcpListsnerCallbacks.RequestChangeDisplayMode(xCommand.InnerText == "Local");
+            sKeypress = string.Format("Display Mode: {0}", xCommand.InnerText);
+        }
+        else
+        {
+            Module1.ODS_BASIC(1, "KeypadTcpSocket::ParseXml: Unknown command - " + xCommand.OuterXml + "\n", 0, 0, 0, 0);
+        }
+
+        // Update the status window
+        if (sKeypress != null) m_keypadTcpListsnerCallbacks.SendCommandKeypress(m_sIP, sKeypress);
+    }
+
+    // Reads the number in a child element of a command
+    private uint GetChildUInt(XmlNode xCommand, string sChild)
+    {
+        return Convert.ToUInt32(xCommand.SelectSingleNode(sChild).InnerText);
     }
 
     private void ParsePtzCommand(string sXml)
