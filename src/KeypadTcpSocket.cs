@@ -192,11 +192,6 @@ public partial class KeypadTcpSocket : IDisposable
 
         // The command is the first element inside the request
         XmlNode xCommand = xDoc.DocumentElement.SelectSingleNode("*");
-        if (xCommand == null)
-        {
-            Module1.ODS_BASIC(1, "KeypadTcpSocket::ParseXml: No command - " + sXml + "\n", 0, 0, 0, 0);
-            return;
-        }
 
         // Keep the sequence to echo it in the status
         XmlAttribute xSeq = xCommand.Attributes["Sequence"];
