@@ -93,6 +93,7 @@ public partial class KeypadTcpSocket : IDisposable
                 catch (Exception e)
                 {
                     Module1.ODS_BASIC(1, "KeypadTcpSocket::HandleSocketReadEvent: Read data from the socket threw - " + e.Message + "\n", 0, 0, 0, 0);
+                    raise_SocketDisconnected(this, new EventArgs());
                     break;
                 }
 
