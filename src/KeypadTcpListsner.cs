@@ -45,7 +45,7 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
     public KeypadTcpListsner(void* pControl, bool bDisplayKeypress)
     {
         m_pControl = pControl;
-        m_bDisplayKeypress = bDisplayKeypress ? 1 : 0;
+        m_bDisplayKeypress = bDisplayKeypress;
         m_socketsList = new List<KeypadTcpSocket>();
     }
 
@@ -218,16 +218,14 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
     public virtual void SendCommandKeypress(string sIP, string sCommand)
     {
         // Update the status display
-        if (m_bDisplayKeypress != 0)
+        if (m_bDisplayKeypress)
         {
             var now = DateTime.Now;
             string szText = String.Format("{0}:{1}", now.ToString("hh:mm:ss.fff"), sCommand);
             var pStr = Marshal.StringToHGlobalAnsi(szText);
             var pszText = (sbyte*)pStr.ToPointer();
-            CommandKeypressEventHandler handler = CommandKeypress;
-            if (handler != null) handler(m_pControl, pszText);
-            System.IntPtr membuff = new System.IntPtr(pszText);
-            Marshal.FreeHGlobal(membuff);
+            raise_CommandKeypress(m_pControl, pszText);
+            Marshal.FreeHGlobal(pStr);
         }
     }
 
@@ -250,8 +248,7 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
                 {
                     if (pSocketInfo.ID == (int)nMsgContextID)
                     {
-                        byte bSuccess = (byte)(CompletionCode == e_QS_RESULT.eOK ? 1 : 0);
-                        pSocketInfo.HandleInitializeReply(bSuccess != 0);
+                        pSocketInfo.HandleInitializeReply(CompletionCode == e_QS_RESULT.eOK);
                         break;
                     }
                 }
@@ -294,7 +291,6 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
         // Find a free control object
         KeypadTcpSocket pControl = null;
 
-        Exception e = null;
         Socket pSocket = null;
         string sIP = string.Empty;
 
@@ -320,9 +316,8 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
 
             pControl = new KeypadTcpSocket(this);
             pControl.Socket = pSocket;
-            uint nKeypadId = m_nSocketId + 1;
-            m_nSocketId = nKeypadId;
-            pControl.ID = (int)nKeypadId;
+            m_nSocketId++;
+            pControl.ID = (int)m_nSocketId;
             pControl.IP = sIP;
             pControl.SocketDisconnected += new EventHandler(this.OnSocketDisconnected);
             m_socketsList.Add(pControl);
@@ -331,12 +326,10 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
             var pStr = Marshal.StringToHGlobalAnsi(sIP);
             var pszIP = (sbyte*)pStr.ToPointer();
             raise_SocketConnected(m_pControl, pszIP);
-            System.IntPtr membuff = new System.IntPtr(pszIP);
-            Marshal.FreeHGlobal(membuff);
+            Marshal.FreeHGlobal(pStr);
         }
-        catch (Exception ex)
+        catch (Exception e)
         {
-            e = ex;
             Module1.ODS_BASIC(1, "KeypadTcpListsner::AcceptNewSocket: Exception: " + e.Message + "\n", 0, 0, 0, 0);
             // Clean up
             System.Threading.Monitor.Exit(m_socketsList);
@@ -409,8 +402,6 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
 
         Module1.ODS_BASIC(128, "KeypadTcpListsner::OnSocketDisconnected - Got disconnection from - " + pControl.IP + "\n", 0, 0, 0, 0);
 
-        IPEndPoint endPoint = (IPEndPoint)pControl.Socket.LocalEndPoint;
-        endPoint.Address.ToString();
         // Remove the socket info from its list
         RemoveExistingSocket(pControl.Socket);
     }
@@ -426,7 +417,7 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
     private AutoResetEvent m_threadEvent;
     private List<KeypadTcpSocket> m_socketsList;
     private void* m_pControl;
-    private int m_bDisplayKeypress;
+    private bool m_bDisplayKeypress;
     #endregion
 
     #region Standard IDispose()
