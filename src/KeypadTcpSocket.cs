@@ -81,7 +81,7 @@ public partial class KeypadTcpSocket : IDisposable
     {
         if (m_keypadSocket != null)
         {
-            byte[] bins = new byte[2048];
+            byte[] buffer = new byte[2048];
             bool bFirstRead = true;
 
             do
@@ -89,7 +89,7 @@ public partial class KeypadTcpSocket : IDisposable
                 int nRead;
 
                 // Get some data from the socket
-                try { nRead = m_keypadSocket.Receive(bins); }
+                try { nRead = m_keypadSocket.Receive(buffer); }
                 catch (Exception e)
                 {
                     Module1.ODS_BASIC(1, "KeypadTcpSocket::HandleSocketReadEvent: Read data from the socket threw - " + e.Message + "\n", 0, 0, 0, 0);
@@ -101,17 +101,15 @@ public partial class KeypadTcpSocket : IDisposable
                 if (nRead <= 0 && bFirstRead)
                 {
                     Module1.ODS_BASIC(128, "KeypadTcpSocket::HandleSocketReadEvent: Socket disconnected - " + m_sIP + "\n", 0, 0, 0, 0);
-                    var eventArg = new EventArgs();
-                    EventHandler handler = SocketDisconnected;
-                    if (handler != null) handler(this, eventArg);
+                    raise_SocketDisconnected(this, new EventArgs());
                     break;
                 }
 
                 bFirstRead = false;
 
                 // Add the new data to the string
-                string str = Encoding.Default.GetString(bins, 0, nRead);
-                Module1.ODS_BASIC(32u, "KeypadTcpSocket::HandleSocketReadEvent: Received - " + str + " - Length: " + str.Length + "\n", 0, 0, 0, 0);
+                string str = Encoding.Default.GetString(buffer, 0, nRead);
+                Module1.ODS_BASIC(32, "KeypadTcpSocket::HandleSocketReadEvent: Received - " + str + " - Length: " + str.Length + "\n", 0, 0, 0, 0);
                 m_sXmlBuffer += str;
 
                 // Parse anything we received
@@ -157,10 +155,9 @@ public partial class KeypadTcpSocket : IDisposable
 
         while (nIndex != -1)
         {
-            int nEndTagLen = strEndTag.Length;
-            int nEnd = nEndTagLen + nIndex;
+            int nEnd = strEndTag.Length + nIndex;
 
-            string strToParse = m_sXmlBuffer.Substring(0, nEndTagLen + nIndex);
+            string strToParse = m_sXmlBuffer.Substring(0, nEnd);
             m_sXmlBuffer = m_sXmlBuffer.Remove(0, nEnd);
 
             // Trim any garbage off the beginning
@@ -364,7 +361,7 @@ public partial class KeypadTcpSocket : IDisposable
             }
 
             XmlNode xPanSpeed = xPan.SelectSingleNode("PanSpeed");
-            nScaleFactor = (uint)SpeedToSpeedPercent((byte)Convert.ToUInt32(xPanSpeed.InnerText));
+            nScaleFactor = SpeedToSpeedPercent((byte)Convert.ToUInt32(xPanSpeed.InnerText));
         }
 
         if (xTilt != null)
@@ -387,7 +384,7 @@ public partial class KeypadTcpSocket : IDisposable
             }
 
             XmlNode xTiltSpeed = xTilt.SelectSingleNode("TiltSpeed");
-            nTiltScaleFactor = (uint)SpeedToSpeedPercent((byte)Convert.ToUInt32(xTiltSpeed.InnerText));
+            nTiltScaleFactor = SpeedToSpeedPercent((byte)Convert.ToUInt32(xTiltSpeed.InnerText));
         }
 
         var xAutoPan = xDoc.DocumentElement.SelectSingleNode("AutoPan");
@@ -686,25 +683,22 @@ public partial class KeypadTcpSocket : IDisposable
         if (m_bVmc)
         {
             xMonitor = xdoc.CreateElement("Monitor");
-            uint nMonitor = m_nMonitor;
-            xMonitor.InnerText = nMonitor.ToString();
+            xMonitor.InnerText = m_nMonitor.ToString();
             xStatus.AppendChild(xMonitor);
         }
 
         xCamera = xdoc.CreateElement("Camera");
-        uint nCamera = m_nCamera;
-        xCamera.InnerText = nCamera.ToString();
+        xCamera.InnerText = m_nCamera.ToString();
         xStatus.AppendChild(xCamera);
 
         xRectangle = xdoc.CreateElement("Rectangle");
-        uint nRect = m_nRectangle;
-        xRectangle.InnerText = nRect.ToString();
+        xRectangle.InnerText = m_nRectangle.ToString();
         xStatus.AppendChild(xRectangle);
 
         xVic.AppendChild(xStatus);
 
-        byte[] sBuffer = Encoding.Default.GetBytes(xdoc.InnerXml);
-        try { m_keypadSocket.Send(sBuffer); }
+        byte[] buffer = Encoding.Default.GetBytes(xdoc.InnerXml);
+        try { m_keypadSocket.Send(buffer); }
         catch (Exception e) { Module1.ODS_BASIC(1, "KeypadTcpSocket::SendStatusUpdate: Socket->Send threw - " + e.Message + "\n", 0, 0, 0, 0); }
     }
 
@@ -738,8 +732,8 @@ public partial class KeypadTcpSocket : IDisposable
 
         xVic.AppendChild(xStatus);
 
-        byte[] sBuffer = Encoding.Default.GetBytes(xdoc.InnerXml);
-        try { m_keypadSocket.Send(sBuffer); }
+        byte[] buffer = Encoding.Default.GetBytes(xdoc.InnerXml);
+        try { m_keypadSocket.Send(buffer); }
         catch (Exception e) { Module1.ODS_BASIC(1, "KeypadTcpSocket::SendStatusUpdate: Socket->Send threw - " + e.Message + "\n", 0, 0, 0, 0); }
     }
 
