@@ -15,7 +15,7 @@ public interface IKeypadTcpListsnerCallbacks
     /// </summary>
     void RequestSelectMonitor(uint nMonitor, uint nRect, [MarshalAs(UnmanagedType.U1)] bool bSelectOnGui);
     void RequestSelectQuadrant(uint nMonitor, uint nQuadrantId, [MarshalAs(UnmanagedType.U1)] bool bSelectOnGui);
-    void RequestStartPlayback(uint nMonitor, uint m_nRect, uint nCameraId, uint nSecondsBack);
+    void RequestStartPlayback(uint nMonitor, uint nRect, uint nCameraId, uint nSecondsBack);
     void RequestClearStatus();
     void RequestStartRecording();
     void RequestStopRecording();

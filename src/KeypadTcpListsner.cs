@@ -15,26 +15,26 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
 
     // The SocketConnected event notifies Valnebex.TcpKeypad that the keypad has connected to us
     public event SocketChangedEventHandler SocketConnected;
-    protected void raise_SocketConnected(void* value0, sbyte* value1)
+    protected void raise_SocketConnected(void* pControl, sbyte* pszSocketIP)
     {
         SocketChangedEventHandler handler = SocketConnected;
-        if (handler != null) handler(value0, value1);
+        if (handler != null) handler(pControl, pszSocketIP);
     }
 
     // The SocketDisconnected event notifies ixlaDex that the keypad has disconnected from us
     public event SocketChangedEventHandler SocketDisconnected;
-    protected void raise_SocketDisconnected(void* value0, sbyte* value1)
+    protected void raise_SocketDisconnected(void* pControl, sbyte* pszSocketIP)
     {
         SocketChangedEventHandler handler = SocketDisconnected;
-        if (handler != null) handler(value0, value1);
+        if (handler != null) handler(pControl, pszSocketIP);
     }
 
     // The CommandKeypress event lets Valnebex.TcpKeypad know which command a keypad has sent
     public event CommandKeypressEventHandler CommandKeypress;
-    protected void raise_CommandKeypress(void* value0, sbyte* value1)
+    protected void raise_CommandKeypress(void* pControl, sbyte* pszKeypress)
     {
         CommandKeypressEventHandler handler = CommandKeypress;
-        if (handler != null) handler(value0, value1);
+        if (handler != null) handler(pControl, pszKeypress);
     }
 
     #endregion Delegates & Events
@@ -132,7 +132,7 @@ public unsafe partial class KeypadTcpListsner : IKeypadTcpListsnerCallbacks, IDi
     //
     // RequestStartPlayback - Interface callback to request playback of a camera to be started some seconds back
     //
-    public virtual void RequestStartPlayback(uint nMonitor, uint m_nRect, uint nCameraId, uint nSecondsBack)
+    public virtual void RequestStartPlayback(uint nMonitor, uint nRect, uint nCameraId, uint nSecondsBack)
     {
     }
 

@@ -16,10 +16,10 @@ public partial class KeypadTcpSocket : IDisposable
     /// </summary>
     public event EventHandler SocketConnected;
 
-    protected void raise_SocketConnected(object value0, EventArgs value1)
+    protected void raise_SocketConnected(object sender, EventArgs e)
     {
         EventHandler handler = SocketConnected;
-        if (handler != null) handler(value0, value1);
+        if (handler != null) handler(sender, e);
     }
 
     /// <summary>
@@ -27,10 +27,10 @@ public partial class KeypadTcpSocket : IDisposable
     /// </summary>
     public event EventHandler SocketDisconnected;
 
-    protected void raise_SocketDisconnected(object value0, EventArgs value1)
+    protected void raise_SocketDisconnected(object sender, EventArgs e)
     {
         EventHandler handler = SocketDisconnected;
-        if (handler != null) handler(value0, value1);
+        if (handler != null) handler(sender, e);
     }
 
     #endregion
